@@ -21,12 +21,6 @@ namespace NVValidatorTest
     {
         #region Properties
         /// <summary>
-        /// Signature of the packet logger handed to the validator, so it can report raw traffic
-        /// back to this window.
-        /// </summary>
-        public delegate void PrintText(string message, bool newln=true);
-
-        /// <summary>
         /// Проверка возможности отправлять команды
         /// </summary>
         private bool AllowSendCommand => (_nVValidator != null && _nVValidator.IsOpen) || true;
@@ -587,8 +581,8 @@ namespace NVValidatorTest
 
                 _nVValidator.ConfigureBezel(0, 255, 0, false);
                 _nVValidator.PayoutAmount(value, out PayoutAmountErrorCode isValid, acceptPartialPayout, ValidatorCurrency.UAH);
-                // Anything other than IsOk is printed as the reason the device refused the payout.
-                if (isValid != PayoutAmountErrorCode.IsOk)
+                // Anything other than NoError is printed as the reason the device refused the payout.
+                if (isValid != PayoutAmountErrorCode.NoError)
                 {
                     PrintInfo($"Cannot payout: {isValid}");
                 }
@@ -623,7 +617,7 @@ namespace NVValidatorTest
                 PrintInfo("PayoutByDenomination ", !NeedPrintPackets);
                 _nVValidator.ConfigureBezel(0, 255, 0, false);
                 _nVValidator.PayoutByDenomination(dict, out PayoutAmountErrorCode isValid, acceptPartialPayout, ValidatorCurrency.UAH);
-                if (isValid != PayoutAmountErrorCode.IsOk)
+                if (isValid != PayoutAmountErrorCode.NoError)
                 {
                     PrintInfo($"Cannot payout: {isValid}");
                 }
@@ -769,7 +763,7 @@ namespace NVValidatorTest
                 if (dict.Count == 0) return;
                 PrintInfo("FloatByDenomination ", !NeedPrintPackets);
                 _nVValidator.FloatByDenomination(dict, out PayoutAmountErrorCode isValid, testOnly, ValidatorCurrency.UAH);
-                if (isValid != PayoutAmountErrorCode.IsOk)
+                if (isValid != PayoutAmountErrorCode.NoError)
                 {
                     PrintInfo($"Cannot payout: {isValid}");
                 }
@@ -790,7 +784,7 @@ namespace NVValidatorTest
                 int.TryParse(FloatAmountSum.Text, out var value);
                 bool testOnly = FloatOption.IsChecked == true; ;
                 _nVValidator.FloatAmount(value, lowValue, out PayoutAmountErrorCode isValid, testOnly, ValidatorCurrency.UAH);
-                if (isValid != PayoutAmountErrorCode.IsOk)
+                if (isValid != PayoutAmountErrorCode.NoError)
                 {
                     PrintInfo($"Cannot payout: {isValid}");
                 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO.Ports;
 using System.Threading;
-using NVValidatorTest.Interfaces.CashValidator;
+using Interfaces.CashValidator;
 using NVValidatorTest.Objects;
 using NVValidatorTest.Utils;
 using NVValidatorTest.Validator.Enums;

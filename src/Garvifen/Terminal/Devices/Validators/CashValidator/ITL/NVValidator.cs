@@ -5,7 +5,8 @@ using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
 using System.Threading;
-using NVValidatorTest.MainWindow;
+using ITLlib;
+using NVValidatorTest;
 using NVValidatorTest.Objects;
 using NVValidatorTest.Utils;
 using NVValidatorTest.Validator;
@@ -241,9 +242,9 @@ namespace Garvifen.Terminal.Devices.Validators.CashValidator.ITL
             get { return m_ComPort.IsOpen; }
         }
 
-        public override Validators ValidatorType
+        public override NVValidatorTest.Validator.Enums.Validators ValidatorType
         {
-            get { return Validators.ITL; }
+            get { return NVValidatorTest.Validator.Enums.Validators.ITL; }
         }
 
         public override string PortName
