@@ -412,6 +412,7 @@ namespace NVValidatorTest
                 var value = GetNoteAmount_Denom.SelectedValue as int?;
                 if (value == null || value < 1) return;
                 int result = _nVValidator.GetNoteAmount((int)value, ValidatorCurrency.UAH);
+                PrintInfo($"{value} UAH - {result} шт.");
 
             }
             catch { }
@@ -762,7 +763,7 @@ namespace NVValidatorTest
                 // With no usable counts, no command is sent.
                 if (dict.Count == 0) return;
                 PrintInfo("FloatByDenomination ", !NeedPrintPackets);
-                _nVValidator.FloatByDenomination(dict, out PayoutAmountErrorCode isValid, testOnly, ValidatorCurrency.UAH);
+                _nVValidator.FloatByDenomination(dict, out PayoutAmountErrorCode isValid, !testOnly, ValidatorCurrency.UAH);
                 if (isValid != PayoutAmountErrorCode.NoError)
                 {
                     PrintInfo($"Cannot payout: {isValid}");
@@ -783,7 +784,7 @@ namespace NVValidatorTest
                 int.TryParse(FloatMinAmountSum.Text, out var lowValue);
                 int.TryParse(FloatAmountSum.Text, out var value);
                 bool testOnly = FloatOption.IsChecked == true; ;
-                _nVValidator.FloatAmount(value, lowValue, out PayoutAmountErrorCode isValid, testOnly, ValidatorCurrency.UAH);
+                _nVValidator.FloatAmount(value, lowValue, out PayoutAmountErrorCode isValid, !testOnly, ValidatorCurrency.UAH);
                 if (isValid != PayoutAmountErrorCode.NoError)
                 {
                     PrintInfo($"Cannot payout: {isValid}");

@@ -114,6 +114,8 @@ namespace NVValidatorTest.Validator
             m_OnSmartEmptyingCallback = OnSmartEmptyingCallback;
             m_OnSmartEmptiedCallback = OnSmartEmptiedCallback;
             m_OnHopperJammedCallback = OnHopperJammedCallback;
+            m_OnIncompleteFloatCallback = OnIncompleteFloatCallback;
+            m_OnIncompletePayoutCallback = OnIncompletePatoutCallback;
             m_OnNoteHeldInBezelCallback = OnNoteHeldInBezelCallback;
         }
         // return true if device receiving money, false otherwise

@@ -680,7 +680,7 @@ namespace Garvifen.Terminal.Devices.Validators.CashValidator.ITL
                 case 6:
                     return 500;
                 case 7:
-                    return 10000;
+                    return 1000;
                 case 8:
                     return 200;
                 case 9:
@@ -869,24 +869,24 @@ namespace Garvifen.Terminal.Devices.Validators.CashValidator.ITL
         /// </summary>
         public override BillInfo GetBillInfo(ulong ulDenom, ValidatorCurrency validatorCurrency)
         {
-            return ulDenom >= 1 && ulDenom <= (ulong) m_NumberOfChannels
+            return ulDenom >= 1
                 ? m_UnitDataList.FirstOrDefault(d => d.UlDenomination == ulDenom)
                 : new BillInfo();
         }
 
         public override string GetRejectCodeDescr(ValidatorRejectCode code)
         {
-            return null;
+            return code.ToString();
         }
 
         public override string GetFailureCodeDescr(ValidatorFailureCode code)
         {
-            return null;
+            return code.ToString();
         }
 
         public override int GetBillIndex(ulong ulDenom, ValidatorCurrency validatorCurrency)
         {
-            return ulDenom >= 1 && ulDenom <= (ulong) m_NumberOfChannels
+            return ulDenom >= 1
                 ? m_UnitDataList.FindIndex(o => o.UlDenomination == ulDenom)
                 : -1;
         }
@@ -1623,8 +1623,8 @@ namespace Garvifen.Terminal.Devices.Validators.CashValidator.ITL
                 var amountBytes = CHelpers.ConvertIntToBytes(denom*100);
                 Array.Copy(amountBytes, 0, cmd.CommandData, 1, amountBytes.Length);
                 var currenceBytes = CHelpers.ConvertAsciiStrToByteArray(currency.ToString());
-                Array.Copy(currenceBytes, 0, cmd.CommandData, 6, currenceBytes.Length);
-                cmd.CommandDataLength = 9;
+                Array.Copy(currenceBytes, 0, cmd.CommandData, 5, currenceBytes.Length);
+                cmd.CommandDataLength = 8;
                 cmd.EncryptionStatus = true;
 
                 if (!SendCommand(cmd) || !CheckGenericResponses(cmd.ResponseData)) return 0;
@@ -2393,7 +2393,7 @@ namespace Garvifen.Terminal.Devices.Validators.CashValidator.ITL
                         case ValidatorState.NoteHeldInBezel:
                             var noteHeldEvtArgs = data as NoteHeldInBezelEventArgs;
 
-                            if (m_CallEventsAsync) m_AsyncOperation.Post(m_OnBillStackedCallback, noteHeldEvtArgs);
+                            if (m_CallEventsAsync) m_AsyncOperation.Post(m_OnNoteHeldInBezelCallback, noteHeldEvtArgs);
                             else OnNoteHeldInBezel(noteHeldEvtArgs);
 
                             billInfo = null;
