@@ -1597,14 +1597,17 @@ namespace Garvifen.Terminal.Devices.Validators.CashValidator.ITL
         /// </summary>
         public override void ConfigureBezel(byte red, byte green, byte blue, bool set = false)
         {
-            cmd.CommandData[0] = CCommands.SSP_CMD_CONFIGURE_BEZEL;
-            cmd.CommandData[1] = red;
-            cmd.CommandData[2] = green;
-            cmd.CommandData[3] = blue;
-            cmd.CommandData[4] = (byte) (set ? 0x01 : 0x00);
-            cmd.CommandDataLength = 5;
+            lock (locker)
+            {
+                cmd.CommandData[0] = CCommands.SSP_CMD_CONFIGURE_BEZEL;
+                cmd.CommandData[1] = red;
+                cmd.CommandData[2] = green;
+                cmd.CommandData[3] = blue;
+                cmd.CommandData[4] = (byte) (set ? 0x01 : 0x00);
+                cmd.CommandDataLength = 5;
 
-            if (!SendCommand(cmd)) return;
+                if (!SendCommand(cmd)) return;
+            }
         }
 
         /// <summary>
@@ -2040,16 +2043,16 @@ namespace Garvifen.Terminal.Devices.Validators.CashValidator.ITL
 
             while (true)
             {
+                // Waits 300 ms between polls and exits as soon as Dispose sets the event. The
+                // wait runs outside locker, so commands from other threads get in between
+                // iterations.
+                if (m_ExitEvent.WaitOne(300, false)) // 300
+                {
+                    return;
+                }
+
                 lock (locker)
                 {
-                    // Waits 300 ms between polls and exits as soon as Dispose sets the event. The
-                    // wait runs inside locker, so commands from other threads get in only between
-                    // iterations.
-                    if (m_ExitEvent.WaitOne(300, false)) // 300
-                    {
-                        return;
-                    }
-
                     var state = ValidatorState.Undefined;
                     object data = null;
 
