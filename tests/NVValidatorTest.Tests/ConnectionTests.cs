@@ -15,6 +15,47 @@ namespace NVValidatorTest.Tests
     public class ConnectionTests
     {
         [Fact]
+        public void OpenSetsTheDeviceUpAndCloseReleasesThePort()
+        {
+            using (var rig = new Rig(false))
+            {
+                var validator = rig.Validator;
+                rig.Open();
+                Assert.True(validator.IsOpen);
+                Assert.Equal("ITL SMART Payout, Firmware: 04.12", validator.PartNumber);
+                Assert.Equal(rig.Device.SerialNumber.ToString(), validator.SerialNumber);
+                Assert.True(rig.Device.DisplayLit);
+                Assert.Equal(0x00FF00, rig.Device.BezelColour);
+                Assert.False(SerialPortManager.IsPortAvailable(rig.Link.Host));
+
+                validator.Close();
+                Assert.False(validator.IsOpen);
+                Assert.True(SerialPortManager.IsPortAvailable(rig.Link.Host));
+            }
+        }
+
+        [Fact]
+        public void OpenSearchesTheAvailablePortsWhenNoneIsNamed()
+        {
+            using (var rig = new Rig(false))
+            {
+                try
+                {
+                    SerialPortManager.FixedComPort = rig.Link.Host;
+                    rig.Validator.PortName = "-1";
+                    rig.Validator.Open();
+                    Assert.True(rig.Validator.IsOpen);
+                    Assert.Equal(rig.Link.Host, rig.Validator.PortName);
+                    Assert.Equal(rig.Device.SerialNumber.ToString(), rig.Validator.SerialNumber);
+                }
+                finally
+                {
+                    SerialPortManager.FixedComPort = null;
+                }
+            }
+        }
+
+        [Fact]
         public void OpenWithNoDeviceOnTheLinkThrowsNotFoundAndFreesThePort()
         {
             SynchronizationContext.SetSynchronizationContext(null);
