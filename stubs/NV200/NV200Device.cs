@@ -16,7 +16,6 @@ namespace NV200
     {
         private const byte Ok = 0xF0;
         private const byte UnknownCommand = 0xF2;
-        private const byte WrongParameters = 0xF3;
         private const byte OutOfRange = 0xF4;
         private const byte CannotProcess = 0xF5;
         private const byte Fail = 0xF8;
@@ -144,30 +143,14 @@ namespace NV200
 
         private byte[] Answer(byte[] data)
         {
-            if (data[0] != 0x7E) return Handle(data);
+            if (data[0] != 0x7E) return Execute(data);
             var packetKey = key;
             if (packetKey == null) return new[] {KeyNotSet};
             var command = SspPacket.Decrypt(packetKey, data, out var packetCount);
             if (command == null || command.Length == 0 || packetCount != count) return null;
-            var reply = SspPacket.Encrypt(packetKey, count, Handle(command));
+            var reply = SspPacket.Encrypt(packetKey, count, Execute(command));
             count++;
             return reply;
-        }
-
-        private byte[] Handle(byte[] command)
-        {
-            try
-            {
-                return Execute(command);
-            }
-            catch (ArgumentException)
-            {
-                return new[] {WrongParameters};
-            }
-            catch (IndexOutOfRangeException)
-            {
-                return new[] {WrongParameters};
-            }
         }
 
         private byte[] Execute(byte[] c)
