@@ -3,6 +3,7 @@
 // ends of the link share one implementation.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.IO.Ports;
 using System.Linq;
 using System.Security.Cryptography;
@@ -56,19 +57,26 @@ namespace ITLlib
 
         /// <summary>
         /// Reads one frame. Returns its DATA, or null when the CRC does not match. A read timeout
-        /// comes out as the port's TimeoutException.
+        /// comes out as the port's TimeoutException; a link whose other end is gone, as an
+        /// EndOfStreamException.
         /// </summary>
         internal static byte[] Read(SerialPort port, out byte seqId)
         {
-            while (port.ReadByte() != Stx)
+            int ReadByte()
+            {
+                var next = port.ReadByte();
+                return next >= 0 ? next : throw new EndOfStreamException();
+            }
+
+            while (ReadByte() != Stx)
             {
             }
             var body = new List<byte>();
             while (body.Count < 2 || body.Count < body[1] + 4)
             {
-                var b = port.ReadByte();
+                var b = ReadByte();
                 // A doubled 0x7F is one data byte; a single one starts a new frame.
-                if (b == Stx && (b = port.ReadByte()) != Stx) body.Clear();
+                if (b == Stx && (b = ReadByte()) != Stx) body.Clear();
                 body.Add((byte) b);
             }
             seqId = body[0];

@@ -4,6 +4,7 @@
 // model of the real firmware.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.IO.Ports;
 using System.Linq;
 using System.Text;
@@ -137,6 +138,11 @@ namespace NV200
                 }
                 catch (TimeoutException)
                 {
+                }
+                catch (IOException)
+                {
+                    // The link is gone: the device is cut off.
+                    return;
                 }
             }
         }
