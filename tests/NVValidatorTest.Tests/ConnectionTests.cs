@@ -1,9 +1,11 @@
 using System.Linq;
 using System.IO.Ports;
+using System.Reflection;
 using System.Threading;
 using Garvifen.Terminal.Devices.Validators.CashValidator.ITL;
 using Interfaces.CashValidator;
 using NVValidatorTest.Utils;
+using NVValidatorTest.Validator;
 using NVValidatorTest.Validator.Enums;
 using NVValidatorTest.Validator.Enums.Exceptions;
 using Xunit;
@@ -31,6 +33,22 @@ namespace NVValidatorTest.Tests
                 validator.Close();
                 Assert.False(validator.IsOpen);
                 Assert.True(SerialPortManager.IsPortAvailable(rig.Link.Host));
+            }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void CloseOrOpenStopsThePollThreadAfterAReconnectLeftThePortClosed(bool reopen)
+        {
+            using (var rig = new Rig())
+            {
+                var poller = (Thread) typeof(BaseValidator).GetField("m_PollThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(rig.Validator);
+                rig.Link.Cut();
+                rig.WaitUntil(() => !rig.Validator.IsOpen);
+                if (reopen) Assert.Throws<ValidatorException>(() => rig.Validator.Open());
+                else rig.Validator.Close();
+                Assert.False(poller.IsAlive);
             }
         }
 

@@ -35,6 +35,15 @@ namespace NVValidatorTest.Tests
 
         public string Device => Path.Combine(folder, "device");
 
+        /// <summary>
+        /// Pulls the cable: socat ends, and its links no longer open.
+        /// </summary>
+        public void Cut()
+        {
+            socat.Kill();
+            socat.WaitForExit();
+        }
+
         public void Dispose()
         {
             if (!socat.HasExited) socat.Kill();

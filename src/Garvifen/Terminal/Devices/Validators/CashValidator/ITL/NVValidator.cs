@@ -834,6 +834,8 @@ namespace Garvifen.Terminal.Devices.Validators.CashValidator.ITL
         {
             if (!IsOpen)
             {
+                // A poll thread whose port the reconnect logic closed is stopped first.
+                if (m_PollThread != null) Dispose();
                 // Detect throws STATUS_NOT_FOUND when no device answers. In that case the poll
                 // thread is never started.
                 Detect();
@@ -1441,7 +1443,7 @@ namespace Garvifen.Terminal.Devices.Validators.CashValidator.ITL
 
         public override void Dispose()
         {
-            if (IsOpen)
+            if (m_PollThread != null)
             {
                 // stop the polling thread
                 m_ExitEvent.Set();
