@@ -425,7 +425,7 @@ namespace Garvifen.Terminal.Devices.Validators.CashValidator.ITL
                 cmd.CommandData[1] = pVersion;
                 cmd.CommandDataLength = 2;
 
-                SendCommand(cmd);
+                if (!SendCommand(cmd)) throw new ValidatorException(ValidatorStatusCode.STATUS_ERROR);
                 // check all good, then exit
                 CheckGenericResponses(cmd.ResponseData);
             }
@@ -1662,7 +1662,7 @@ namespace Garvifen.Terminal.Devices.Validators.CashValidator.ITL
                 cmd.CommandDataLength = 9;
                 cmd.EncryptionStatus = true;
 
-                SendCommand(cmd);
+                if (!SendCommand(cmd)) throw new ValidatorException(ValidatorStatusCode.STATUS_ERROR);
                 // check all good, then exit
                 CheckGenericResponses(cmd.ResponseData);
             }
@@ -2074,14 +2074,15 @@ namespace Garvifen.Terminal.Devices.Validators.CashValidator.ITL
                     {
                         try
                         {
-                            if (lastConnectTime >= DateTime.Now.AddMinutes(2))
+                            if (lastConnectTime.AddMinutes(2) >= DateTime.Now)
                             {
                                 continue;
                             }
 
                             // Reset repeats the sync, key negotiation and Setup on the reopened
                             // port. Exceptions are swallowed so the thread keeps running, and the
-                            // counter stays above 10, so the next failed poll tries again.
+                            // counter stays above 10, so the first failed poll two minutes after
+                            // this try tries again.
                             lastConnectTime = DateTime.Now;
                             OpenComPort(PortName, BoundRate);
                             Reset();
