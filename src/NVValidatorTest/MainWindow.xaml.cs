@@ -9,6 +9,7 @@ using System.Windows.Input;
 using Interfaces.CashValidator;
 using NVValidatorTest.Objects;
 using NVValidatorTest.Validator.Enums;
+using NVValidatorTest.Validator.Enums.Exceptions;
 using NVValidatorTest.Validator.Events;
 using Garvifen.Terminal.Devices.Validators.CashValidator.ITL;
 
@@ -23,7 +24,7 @@ namespace NVValidatorTest
         /// <summary>
         /// Проверка возможности отправлять команды
         /// </summary>
-        private bool AllowSendCommand => (_nVValidator != null && _nVValidator.IsOpen) || true;
+        private bool AllowSendCommand => _nVValidator != null && _nVValidator.IsOpen;
 
         /// <summary>
         /// Показывать ответы команд
@@ -371,6 +372,12 @@ namespace NVValidatorTest
             });
         }
 
+        private void PrintError(Exception exc)
+        {
+            // A ValidatorException tells what went wrong through its status code alone.
+            PrintInfo("Error: " + ((exc as ValidatorException)?.ValidatorStatusCode.ToString() ?? exc.Message));
+        }
+
         private void NumberValidationTextBox(object sender, TextCompositionEventArgs e)
         {
             var regex = new Regex("[^0-9]+");
@@ -398,7 +405,7 @@ namespace NVValidatorTest
                 }
                 PrintInfo($"Total: {total} UAH.");
             }
-            catch { }
+            catch (Exception exc) { PrintError(exc); }
         }
 
         private void GetNoteAmount_Click(object sender, RoutedEventArgs e)
@@ -588,7 +595,7 @@ namespace NVValidatorTest
                     PrintInfo($"Cannot payout: {isValid}");
                 }
             }
-            catch { }
+            catch (Exception exc) { PrintError(exc); }
         }
 
         private void PayoutByDenomination_Click(object sender, RoutedEventArgs e)
@@ -624,7 +631,7 @@ namespace NVValidatorTest
                 }
                 
             }
-            catch { }
+            catch (Exception exc) { PrintError(exc); }
         }
 
         private void ClearLog_Click(object sender, RoutedEventArgs e)
@@ -686,7 +693,7 @@ namespace NVValidatorTest
                     
                 }
             }
-            catch{}
+            catch (Exception exc) { PrintError(exc); }
         }
 
         private void ShowAllRouting_Click(object sender, RoutedEventArgs e)

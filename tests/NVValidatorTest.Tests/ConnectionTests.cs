@@ -104,7 +104,7 @@ namespace NVValidatorTest.Tests
                 Assert.True(SerialPortManager.ReservePort(port));
                 Assert.False(SerialPortManager.ReservePort(port));
                 Assert.False(SerialPortManager.IsPortAvailable(port));
-                Assert.True(SerialPortManager.IsPortAvailable(null));
+                Assert.False(SerialPortManager.IsPortAvailable(null));
 
                 var systemPort = SerialPort.GetPortNames().FirstOrDefault();
                 if (systemPort != null && SerialPortManager.ReservePort(systemPort))

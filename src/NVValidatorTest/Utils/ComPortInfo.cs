@@ -40,8 +40,8 @@ namespace NVValidatorTest.Utils
             }
 
             // Description is already uppercase, so lowering it makes the match case-insensitive.
-            // Find returns null when nothing matches, and Remove(null) then changes nothing.
-            ports.Remove(ports.Find(o => o.Description.ToLower().Contains("virtual")));
+            // Every virtual port is removed.
+            ports.RemoveAll(o => o.Description.ToLower().Contains("virtual"));
 
             // Select is lazy, but it runs over the finished list, so WMI is not queried again on
             // enumeration.

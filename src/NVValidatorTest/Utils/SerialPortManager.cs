@@ -125,7 +125,7 @@ namespace NVValidatorTest.Utils
             {
                 // Checks reservations only. It does not check that the port exists or that it
                 // matches FixedComPort.
-                return portName == null || !ReservedPorts.Contains(portName);
+                return portName != null && !ReservedPorts.Contains(portName);
             }
         }
          
