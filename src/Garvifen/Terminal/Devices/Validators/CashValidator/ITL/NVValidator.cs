@@ -409,7 +409,7 @@ namespace Garvifen.Terminal.Devices.Validators.CashValidator.ITL
                 // Restarts the countdown that PollThreadProc uses to resume polling. HOLD is the
                 // only command that leaves NeedToSendPoll false after SendCommand.
                 IdlingTime = 100;
-                cmd.CommandData[0] = 0x18;
+                cmd.CommandData[0] = CCommands.SSP_CMD_HOLD;
                 cmd.CommandDataLength = 1;
                 if (!SendCommand(cmd)) return;
                 // check all good, then exit
@@ -1315,7 +1315,7 @@ namespace Garvifen.Terminal.Devices.Validators.CashValidator.ITL
                 try
                 {
                     SetProtocolVersion(a);
-                    if (cmd.ResponseData[0] == (byte) CCommands.SSP_RESPONSE_FAIL)
+                    if (cmd.ResponseData[0] == CCommands.SSP_RESPONSE_FAIL)
                     {
                         result = --a;
                         break;
@@ -1729,7 +1729,7 @@ namespace Garvifen.Terminal.Devices.Validators.CashValidator.ITL
                 // A 0xF5 reply carries the payout error code in byte 1. It is reported through
                 // errorCode and is not passed to CheckGenericResponses. Other failure statuses
                 // throw from CheckGenericResponses.
-                if (cmd.ResponseData[0] == 0xF5)
+                if (cmd.ResponseData[0] == CCommands.SSP_RESPONSE_CANT_PROCESS_COMMAND)
                 {
                     errorCode = (PayoutAmountErrorCode) cmd.ResponseData[1];
                     return false;
@@ -1791,7 +1791,7 @@ namespace Garvifen.Terminal.Devices.Validators.CashValidator.ITL
 
                 if (!SendCommand(cmd)) return false;
 
-                if (cmd.ResponseData[0] == 0xF5)
+                if (cmd.ResponseData[0] == CCommands.SSP_RESPONSE_CANT_PROCESS_COMMAND)
                 {
                     errorCode = (PayoutAmountErrorCode) cmd.ResponseData[1];
                     return false;
@@ -1832,7 +1832,7 @@ namespace Garvifen.Terminal.Devices.Validators.CashValidator.ITL
 
                 if (!SendCommand(cmd)) return false;
 
-                if (cmd.ResponseData[0] == 0xF5)
+                if (cmd.ResponseData[0] == CCommands.SSP_RESPONSE_CANT_PROCESS_COMMAND)
                 {
                     errorCode = (PayoutAmountErrorCode) cmd.ResponseData[1];
                     return false;
@@ -1888,7 +1888,7 @@ namespace Garvifen.Terminal.Devices.Validators.CashValidator.ITL
 
                 if (!SendCommand(cmd)) return false;
 
-                if (cmd.ResponseData[0] == 0xF5)
+                if (cmd.ResponseData[0] == CCommands.SSP_RESPONSE_CANT_PROCESS_COMMAND)
                 {
                     errorCode = (PayoutAmountErrorCode) cmd.ResponseData[1];
                     return false;
@@ -2285,7 +2285,7 @@ namespace Garvifen.Terminal.Devices.Validators.CashValidator.ITL
                             // event.
                             var stackedBillInfo = GetBillInfo(Convert.ToInt32(data)) ?? billInfo ?? new BillInfo();
 
-                            var billStackedEventArgs = new BillStackedEventArgs((decimal) stackedBillInfo.UlDenomination,
+                            var billStackedEventArgs = new BillStackedEventArgs(stackedBillInfo.UlDenomination,
                                 stackedBillInfo.ValidatorCurrency, BillType.Paper, false);
                             if (m_CallEventsAsync) m_AsyncOperation.Post(m_OnBillStackedCallback, billStackedEventArgs);
                             else OnBillStacked(billStackedEventArgs);
