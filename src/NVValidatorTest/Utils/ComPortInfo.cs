@@ -45,8 +45,7 @@ namespace NVValidatorTest.Utils
 
             // Select is lazy, but it runs over the finished list, so WMI is not queried again on
             // enumeration.
-            var resports = ports.Select(port => port.Name);
-            return resports;
+            return ports.Select(port => port.Name);
         }
 
         /// <summary>

@@ -606,13 +606,10 @@ namespace Garvifen.Terminal.Devices.Validators.CashValidator.ITL
             //Now set the real Values of the notes, not the ones they send
             endj = 17 + m_NumberOfChannels*9;
             i = 0;
-            // get the multiplier
-            var mult = 0;
             var values = new int[m_NumberOfChannels];
             while (j < endj)
             {
-                mult = CHelpers.ConvertBytesToInt32(cmd.ResponseData, j);
-                values[i] = mult;
+                values[i] = CHelpers.ConvertBytesToInt32(cmd.ResponseData, j);
                 j += 4;
             }
 
@@ -737,12 +734,6 @@ namespace Garvifen.Terminal.Devices.Validators.CashValidator.ITL
                 case CCommands.SSP_RESPONSE_PARAM_OUT_OF_RANGE: // param out of range
                     break;
                 case CCommands.SSP_RESPONSE_CANT_PROCESS_COMMAND: // cant process
-                    if (ResponseData[1] == 0x03)
-                    {
-                    }
-                    else
-                    {
-                    }
                     throw new ValidatorException(ValidatorStatusCode.STATUS_READ_ERROR);
                 case CCommands.SSP_RESPONSE_FAIL: // failed
                     throw new ValidatorException(ValidatorStatusCode.STATUS_READ_ERROR);
@@ -794,10 +785,6 @@ namespace Garvifen.Terminal.Devices.Validators.CashValidator.ITL
                 // polling.
                 NeedToSendPoll = cmd.CommandData[0] != CCommands.SSP_CMD_HOLD;
 
-                var tempData = new byte[255];
-                cmd.CommandData.CopyTo(tempData, 0);
-                var length = cmd.CommandDataLength;
-
                 // On failure the method returns false without touching ResponseData. Callers must
                 // not read the response then.
                 if (!eSSP.SSPSendCommand(cmd, info))
@@ -808,12 +795,6 @@ namespace Garvifen.Terminal.Devices.Validators.CashValidator.ITL
 
                 if (printCommand)
                 {
-                    if (cmd.ResponseDataLength > 1)
-                    {
-                        if (cmd.ResponseData[1] == 0xE8)
-                        {
-                        }
-                    }
                     if (_print != null) _print("Response: ", true);
                     PrintCommand(cmd.ResponseData.Take(cmd.ResponseDataLength).ToArray());
                 }
