@@ -292,16 +292,16 @@ namespace Garvifen.Terminal.Devices.Validators.CashValidator.ITL
         {
             lock (locker)
             {
-                var g = new SSP_COMMAND {BaudRate = BoundRate, ComPort = PortName};
+                var inhibitsCommand = new SSP_COMMAND {BaudRate = BoundRate, ComPort = PortName};
 
                 // first send the command with the count of 255, 255
-                g.CommandData[0] = 2;
-                g.CommandData[1] = 255;
-                g.CommandData[2] = 255;
-                g.CommandDataLength = 3;
-                if (!SendCommand(g)) return;
+                inhibitsCommand.CommandData[0] = 2;
+                inhibitsCommand.CommandData[1] = 255;
+                inhibitsCommand.CommandData[2] = 255;
+                inhibitsCommand.CommandDataLength = 3;
+                if (!SendCommand(inhibitsCommand)) return;
                 // check all good, then exit
-                CheckGenericResponses(g.ResponseData);
+                CheckGenericResponses(inhibitsCommand.ResponseData);
             }
         }
 
@@ -1203,7 +1203,7 @@ namespace Garvifen.Terminal.Devices.Validators.CashValidator.ITL
         /// <returns>Список моделей параметров выдач</returns>
         private Dictionary<string, int> GetDispensingDenom(SSP_COMMAND cmd)
         {
-            var incompleteList = new Dictionary<string, int>();
+            var valuesByCurrency = new Dictionary<string, int>();
 
             // Byte 2 is the entry count. Each entry is 7 bytes from byte 3: a 4-byte value in
             // hundredths, then 3 ASCII currency bytes. The bound count*7 works because the first
@@ -1213,15 +1213,15 @@ namespace Garvifen.Terminal.Devices.Validators.CashValidator.ITL
             for (var i = 3; i < fullLen; i += 7)
             {
                 // Divided by 100, so 5000 becomes 50.
-                var notesCount = CHelpers.ConvertBytesToInt32(cmd.ResponseData, i)/100;
-                var denom = CHelpers.ConvertByteArrayToAsciiStr(cmd.ResponseData, i + 4, 3);
+                var value = CHelpers.ConvertBytesToInt32(cmd.ResponseData, i)/100;
+                var currency = CHelpers.ConvertByteArrayToAsciiStr(cmd.ResponseData, i + 4, 3);
 
                 // For a repeated currency the first entry wins.
-                if (incompleteList.ContainsKey(denom)) continue;
-                incompleteList.Add(denom, notesCount);
+                if (valuesByCurrency.ContainsKey(currency)) continue;
+                valuesByCurrency.Add(currency, value);
             }
 
-            return incompleteList;
+            return valuesByCurrency;
         }
 
         /// <summary>
@@ -1288,22 +1288,22 @@ namespace Garvifen.Terminal.Devices.Validators.CashValidator.ITL
         private byte FindMaxProtocolVersion()
         {
             // The search starts at 6 and climbs by one per accepted version.
-            byte a = 6;
+            byte version = 6;
             byte result;
 
             while (true)
             {
                 try
                 {
-                    SetProtocolVersion(a);
+                    SetProtocolVersion(version);
                     if (cmd.ResponseData[0] == CCommands.SSP_RESPONSE_FAIL)
                     {
-                        result = --a;
+                        result = --version;
                         break;
                     }
 
                     // If every version up to 12 is accepted, the result falls back to 6, not 12.
-                    if (++a > 12)
+                    if (++version > 12)
                     {
                         result = 6;
                         break;
@@ -1314,8 +1314,8 @@ namespace Garvifen.Terminal.Devices.Validators.CashValidator.ITL
                     // CheckGenericResponses throws on a fail response, so a rejected version
                     // usually lands here. The result is the last accepted version and never below
                     // 6. A device that accepts 6, 7 and 8 and rejects 9 gives 8.
-                    if (a > 6) a--;
-                    result = a;
+                    if (version > 6) version--;
+                    result = version;
                     break;
                 }
             }
