@@ -790,7 +790,7 @@ namespace NVValidatorTest
                 // zero check here.
                 int.TryParse(FloatMinAmountSum.Text, out var lowValue);
                 int.TryParse(FloatAmountSum.Text, out var value);
-                bool testOnly = FloatOption.IsChecked == true; ;
+                bool testOnly = FloatOption.IsChecked == true;
                 _nVValidator.FloatAmount(value, lowValue, out PayoutAmountErrorCode isValid, !testOnly, ValidatorCurrency.UAH);
                 if (isValid != PayoutAmountErrorCode.NoError)
                 {
